@@ -403,7 +403,7 @@ public sealed class DataSubscriber : sttp.DataSubscriber
                 Metadata = key.Metadata
             };
 
-            using AdoDataConnection database = new(Settings.Instance);
+            using AdoDataConnection database = new(Gemstone.Configuration.Settings.Instance);
             // Each event opens its own database connection.
             TableOperations<EventDetails> eventDetailsTable = new(database);
             EventDetails eventDetailsRecord = eventDetailsTable.QueryRecordWhere("EventGuid = {0}", eventID);

@@ -1,0 +1,28 @@
+using System.Data;
+
+namespace Tests;
+
+// The host's ActiveMeasurements table: three ALRM signals (two site field events, one central event) and one FREQ.
+internal static class TestData
+{
+    public static readonly Guid SiteA = new("7a0d1a52-0c1f-4b57-9a8e-1d2c3b4a5e01");
+    public static readonly Guid SiteB = new("7a0d1a52-0c1f-4b57-9a8e-1d2c3b4a5e02");
+    public static readonly Guid Central = new("7a0d1a52-0c1f-4b57-9a8e-1d2c3b4a5e03");
+    public static readonly Guid Frequency = new("7a0d1a52-0c1f-4b57-9a8e-1d2c3b4a5e04");
+
+    public static DataSet DataSource()
+    {
+        DataTable table = new("ActiveMeasurements");
+        table.Columns.AddRange([new("ID"), new("SignalID"), new("PointTag"), new("SignalType")]);
+        table.Rows.Add("EVENT:1", SiteA.ToString(), "SITE_A:IBR_EVENT", "ALRM");
+        table.Rows.Add("EVENT:2", SiteB.ToString(), "SITE_B:IBR_EVENT", "ALRM");
+        table.Rows.Add("CENTRAL:1", Central.ToString(), "CENTRAL:IBR_EVENT", "ALRM");
+        table.Rows.Add("PPA:1", Frequency.ToString(), "SITE_A:FREQ", "FREQ");
+
+        DataSet dataSet = new();
+        dataSet.Tables.Add(table);
+        return dataSet;
+    }
+
+    public static string[] SignalIDs(DataSet dataSource) => dataSource.Tables["ActiveMeasurements"]!.Rows.Cast<DataRow>().Select(row => row["SignalID"].ToString()!).ToArray();
+}
