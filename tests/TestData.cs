@@ -2,6 +2,8 @@ using System.Data;
 using Gemstone.Configuration;
 using Gemstone.Data;
 using Gemstone.Data.Model;
+using Gemstone.Timeseries;
+using Gemstone.Timeseries.Adapters;
 using Gemstone.Timeseries.Model;
 
 namespace Tests;
@@ -30,6 +32,8 @@ internal static class TestData
         dataSet.Tables.Add(table);
         return dataSet;
     }
+
+    public static MeasurementKey Key(string token) => AdapterBase.ParseInputMeasurementKeys(DataSource(), false, token).Single();
 
     public static string[] SignalIDs(DataSet dataSource) => dataSource.Tables["ActiveMeasurements"]!.Rows.Cast<DataRow>().Select(row => row["SignalID"].ToString()!).ToArray();
 
