@@ -7,9 +7,8 @@ public interface IMeasurement
 {
     Guid ID { get; }
     MeasurementKey Key { get; }
-    MeasurementMetadata Metadata { get; set; }
-    Ticks Timestamp { get; set; }
-    double Value { get; set; }
+    Ticks Timestamp { get; }
+    double Value { get; }
 }
 
 public sealed record MeasurementMetadata(MeasurementKey Key, string TagName);

@@ -102,7 +102,7 @@ public class DataPublisher : AdapterBase
             {
                 try
                 {
-                    TcpClient client = new();
+                    using TcpClient client = new();
                     await client.ConnectAsync(server[0], int.Parse(server[1]), cancellation.Token);
                     Serve(client);
                 }
