@@ -8,7 +8,8 @@ namespace Gemstone.Data.Model;
 public class TableOperations<T> where T : class, new()
 {
     private static readonly PropertyInfo[] s_properties = typeof(T).GetProperties();
-    private static readonly PropertyInfo[] s_fields = s_properties.Where(property => property.Name != "ID").ToArray();
+    private static readonly PropertyInfo s_id = s_properties.First(property => property.Name == "ID");
+    private static readonly PropertyInfo[] s_fields = s_properties.Where(property => property != s_id).ToArray();
     private static readonly string s_table = typeof(T).Name;
     private readonly SqliteConnection m_connection;
 
@@ -43,13 +44,11 @@ public class TableOperations<T> where T : class, new()
         return records;
     }
 
-    public void UpdateRecord(T record) => Execute($"UPDATE {s_table} SET {string.Join(", ", s_fields.Select((property, index) => $"{property.Name} = @p{index}"))} WHERE ID = @p{s_fields.Length}", [.. s_fields.Select(property => property.GetValue(record)), s_properties.First(property => property.Name == "ID").GetValue(record)]);
+    public void UpdateRecord(T record) => Execute($"UPDATE {s_table} SET {string.Join(", ", s_fields.Select((property, index) => $"{property.Name} = @p{index}"))} WHERE ID = @p{s_fields.Length}", [.. s_fields.Select(property => property.GetValue(record)), s_id.GetValue(record)]);
 
     public void AddNewOrUpdateRecord(T record)
     {
-        PropertyInfo id = s_properties.First(property => property.Name == "ID");
-
-        if (Convert.ToInt64(id.GetValue(record)) > 0)
+        if (Convert.ToInt64(s_id.GetValue(record)) > 0)
         {
             UpdateRecord(record);
             return;
@@ -57,7 +56,7 @@ public class TableOperations<T> where T : class, new()
 
         Execute($"INSERT INTO {s_table} ({string.Join(", ", s_fields.Select(property => property.Name))}) VALUES ({string.Join(", ", s_fields.Select((_, index) => $"@p{index}"))})", [.. s_fields.Select(property => property.GetValue(record))]);
         using SqliteCommand command = CreateCommand("SELECT last_insert_rowid()", []);
-        id.SetValue(record, Convert.ChangeType(command.ExecuteScalar(), id.PropertyType));
+        s_id.SetValue(record, Convert.ChangeType(command.ExecuteScalar(), s_id.PropertyType));
     }
 
     private static string Bind(string filterExpression, object?[] parameters) => string.Format(filterExpression, parameters.Select((_, index) => (object)$"@p{index}").ToArray());
