@@ -1,6 +1,4 @@
 using System.Text.Json.Nodes;
-using Gemstone.Data;
-using Gemstone.Data.Model;
 using Gemstone.Diagnostics;
 using Gemstone.Timeseries;
 using Gemstone.Timeseries.Model;
@@ -76,11 +74,7 @@ public class IBRCentralDataProxyAdapterTests
         Assert.Null(line["EndTime"]);
         Assert.Equal("Trip", line["Details"]!["IBRStatus"]!.GetValue<string>());
 
-        using (AdoDataConnection connection = new(Gemstone.Configuration.Settings.Instance))
-        {
-            fieldEvent.EndTime = fieldEvent.StartTime.AddSeconds(2.5D);
-            new TableOperations<EventDetails>(connection).UpdateRecord(fieldEvent);
-        }
+        TestData.EndEvent(fieldEvent, fieldEvent.StartTime.AddSeconds(2.5D));
 
         line = JsonNode.Parse(EngineInput(() => proxy.QueueMeasurementsForProcessing([FieldAlarm(fieldEvent.EventGuid)])))!;
         Assert.Equal(946684802.5D, line["EndTime"]!.GetValue<double>());

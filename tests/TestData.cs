@@ -45,6 +45,13 @@ internal static class TestData
         return record;
     }
 
+    public static void EndEvent(EventDetails record, DateTime endTime)
+    {
+        using AdoDataConnection connection = new(Settings.Instance);
+        record.EndTime = endTime;
+        new TableOperations<EventDetails>(connection).UpdateRecord(record);
+    }
+
     public static EventDetails? FindEvent(Guid eventID)
     {
         using AdoDataConnection connection = new(Settings.Instance);

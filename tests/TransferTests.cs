@@ -89,9 +89,7 @@ public class TransferTests
         Assert.Equal(fieldEvent.StartTime.Ticks, (long)link.Alarm(fieldEvent.EventGuid, 1.0D)!.AlarmTimestamp);
         WaitUntil(() => File.Exists(link.StateFile) && File.ReadAllText(link.StateFile) == fieldEvent.StartTime.Ticks.ToString());
 
-        fieldEvent.EndTime = fieldEvent.StartTime.AddSeconds(1);
-        using (Gemstone.Data.AdoDataConnection connection = new(Gemstone.Configuration.Settings.Instance))
-            new Gemstone.Data.Model.TableOperations<EventDetails>(connection).UpdateRecord(fieldEvent);
+        TestData.EndEvent(fieldEvent, fieldEvent.StartTime.AddSeconds(1));
 
         link.Publisher.QueueMeasurementsForProcessing([RaisedAlarm(TestData.SiteA, fieldEvent.EventGuid, 0.0D)]);
         WaitUntil(() => link.Alarm(fieldEvent.EventGuid, 0.0D) is not null);
