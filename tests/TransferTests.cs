@@ -156,11 +156,12 @@ public class TransferTests
         byte[] notJson = "{ EventID"u8.ToArray();
         link.Publisher.QueueMeasurementsForProcessing([new BufferBlockMeasurement(notJson, 0, notJson.Length) { Metadata = siteA.Metadata }]);
         link.Send(siteA, new { EventID = badEventID, StartTime = start, EndTime = 0L, Value = 1.0D });
+        link.Send(siteA, new { EventID = 7, Type = FieldEventType, StartTime = start, EndTime = 0L, Value = 1.0D });
         link.Send(MeasurementKey.Undefined, new { EventID = badEventID, Type = FieldEventType, StartTime = start, EndTime = 0L, Value = 1.0D });
         link.Send(siteA, new { EventID = unknownEventID, Type = FieldEventType, StartTime = DateTime.UtcNow.Ticks, EndTime = end, Value = 0.0D });
 
-        WaitUntil(() => link.Log.Count(message => message.StartsWith("Warning:")) == 4);
-        Assert.True(link.Logged("Failed to parse event buffer-block JSON payload") && link.Logged("failed to parse 'Type' field") && link.Logged("cannot find measurement key") && link.Logged($"Failed to find existing event record \"{unknownEventID}\""));
+        WaitUntil(() => link.Log.Count(message => message.StartsWith("Warning:")) == 5);
+        Assert.True(link.Logged("Failed to parse event buffer-block JSON payload") && link.Logged("failed to parse 'EventID' field") && link.Logged("failed to parse 'Type' field") && link.Logged("cannot find measurement key") && link.Logged($"Failed to find existing event record \"{unknownEventID}\""));
         Assert.Null(TestData.FindEvent(badEventID));
         Assert.Null(TestData.FindEvent(unknownEventID));
         Assert.DoesNotContain(link.Published, measurement => measurement is AlarmMeasurement alarm && (alarm.AlarmID == badEventID || alarm.AlarmID == unknownEventID));

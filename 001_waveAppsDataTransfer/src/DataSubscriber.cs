@@ -331,13 +331,13 @@ public sealed class DataSubscriber : sttp.DataSubscriber
 
                 // EventID, Type, StartTime, EndTime and Value are required, and any one missing or
                 // malformed skips the event. EventDetails is optional and defaults to empty.
-                if (!payloadRoot.TryGetProperty("EventID", out JsonElement eventIDElement) || !Guid.TryParse(eventIDElement.GetString(), out eventID))
+                if (!payloadRoot.TryGetProperty("EventID", out JsonElement eventIDElement) || eventIDElement.ValueKind != JsonValueKind.String || !Guid.TryParse(eventIDElement.GetString(), out eventID))
                 {
                     OnStatusMessage(MessageLevel.Warning, "Cannot process event buffer-block, failed to parse 'EventID' field");
                     continue;
                 }
 
-                if (!payloadRoot.TryGetProperty("Type", out JsonElement typeElement) || string.IsNullOrWhiteSpace(type = typeElement.GetString() ?? string.Empty))
+                if (!payloadRoot.TryGetProperty("Type", out JsonElement typeElement) || typeElement.ValueKind != JsonValueKind.String || string.IsNullOrWhiteSpace(type = typeElement.GetString() ?? string.Empty))
                 {
                     OnStatusMessage(MessageLevel.Warning, "Cannot process event buffer-block, failed to parse 'Type' field");
                     continue;
