@@ -11,12 +11,13 @@ public class TableOperations<T> where T : class, new()
     private static readonly PropertyInfo s_id = s_properties.First(property => property.Name == "ID");
     private static readonly PropertyInfo[] s_fields = s_properties.Where(property => property != s_id).ToArray();
     private static readonly string s_table = typeof(T).Name;
+    private static readonly string s_columns = string.Join(", ", s_fields.Select(property => property.Name));
     private readonly SqliteConnection m_connection;
 
     public TableOperations(AdoDataConnection connection)
     {
         m_connection = connection.Connection;
-        Execute($"CREATE TABLE IF NOT EXISTS {s_table} (ID INTEGER PRIMARY KEY AUTOINCREMENT, {string.Join(", ", s_fields.Select(property => property.Name))})", []);
+        Execute($"CREATE TABLE IF NOT EXISTS {s_table} (ID INTEGER PRIMARY KEY AUTOINCREMENT, {s_columns})", []);
     }
 
     public T NewRecord() => new();
@@ -54,7 +55,7 @@ public class TableOperations<T> where T : class, new()
             return;
         }
 
-        Execute($"INSERT INTO {s_table} ({string.Join(", ", s_fields.Select(property => property.Name))}) VALUES ({string.Join(", ", s_fields.Select((_, index) => $"@p{index}"))})", [.. s_fields.Select(property => property.GetValue(record))]);
+        Execute($"INSERT INTO {s_table} ({s_columns}) VALUES ({string.Join(", ", s_fields.Select((_, index) => $"@p{index}"))})", [.. s_fields.Select(property => property.GetValue(record))]);
         using SqliteCommand command = CreateCommand("SELECT last_insert_rowid()", []);
         s_id.SetValue(record, Convert.ChangeType(command.ExecuteScalar(), s_id.PropertyType));
     }
