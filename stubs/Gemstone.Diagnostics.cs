@@ -2,5 +2,3 @@
 namespace Gemstone.Diagnostics;
 
 public enum MessageLevel { Info, Warning, Error }
-
-public enum MessageFlags { None }

@@ -1,4 +1,3 @@
-using Gemstone;
 using Gemstone.ComponentModel.DataAnnotations;
 using Gemstone.Data;
 using Gemstone.Data.Model;
@@ -6,9 +5,7 @@ using Gemstone.Diagnostics;
 using Gemstone.Timeseries;
 using Gemstone.Timeseries.Adapters;
 using Gemstone.Timeseries.Model;
-using IBRCentralDataProxyAdapter;
 using System;
-using System.Collections;
 using System.Collections.Generic;
 using System.ComponentModel;
 using System.Linq;

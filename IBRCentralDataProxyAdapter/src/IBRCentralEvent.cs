@@ -1,4 +1,3 @@
-using Gemstone.Data.Model;
 using Gemstone.Timeseries.Adapters;
 
 namespace IBRCentralDataProxyAdapter;

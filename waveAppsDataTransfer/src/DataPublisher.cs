@@ -16,7 +16,6 @@ using System.Text.Json;
 using System.Threading;
 using static Gemstone.Timeseries.MeasurementKey;
 using MessageLevel = Gemstone.Diagnostics.MessageLevel;
-using MessageFlags = Gemstone.Diagnostics.MessageFlags;
 using ServerResponse = sttp.ServerResponse;
 using ServerCommand = sttp.ServerCommand;
 
