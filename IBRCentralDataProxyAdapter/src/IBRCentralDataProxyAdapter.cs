@@ -55,13 +55,11 @@ public class IBRCentralDataProxyAdapter : WaveApps.PythonDataProxyBase
     {
         base.Initialize();
 
-        Dictionary<string, string> settings = Settings;
-
         // A missing setting leaves CentralEvent null, but a setting that parses to no key throws.
-        if (settings.TryGetValue(nameof(CentralEvent), out string? setting))
+        if (Settings.TryGetValue(nameof(CentralEvent), out string? setting))
             CentralEvent = ParseInputMeasurementKeys(DataSource, false, setting).FirstOrDefault() ?? throw new InvalidOperationException($"{nameof(CentralEvent)} not defined");
 
-        if (settings.TryGetValue(nameof(FieldEvents), out setting))
+        if (Settings.TryGetValue(nameof(FieldEvents), out setting))
             FieldEvents = ParseInputMeasurementKeys(DataSource, false, setting).ToArray();
 
         // Only the field events are inputs. Without them, the input list is empty.

@@ -35,7 +35,7 @@ public sealed class DataPublisher : sttp.DataPublisher
     /// <summary>
     /// Filled by the thread pool scan and drained by ProcessAlarmEvents.
     /// </summary>
-    private readonly ConcurrentQueue<(Guid SignalID, Guid AlarmID, bool IsEndOfEvent)> m_alarmEvents; // Alarm raise and clear events
+    private readonly ConcurrentQueue<(Guid MeasurementID, Guid AlarmID, bool IsEndOfEvent)> m_alarmEvents; // Alarm raise and clear events
     private readonly LongSynchronizedOperation m_processAlarmEvents; // Alarm event processing operation
 
     #endregion
@@ -198,9 +198,9 @@ public sealed class DataPublisher : sttp.DataPublisher
                 // DateTime constructor throw.
                 long ticks = BigEndian.ToInt64(buffer, startIndex);
 
-                using (AdoDataConnection connection1 = new(Gemstone.Configuration.Settings.Instance))
+                using (AdoDataConnection database = new(Gemstone.Configuration.Settings.Instance))
                 {
-                    TableOperations<EventDetails> eventDetailsTable = new(connection1);
+                    TableOperations<EventDetails> eventDetailsTable = new(database);
 
                     // The comparison is strict, so an event that starts exactly at the requested
                     // time is not replayed.

@@ -298,7 +298,7 @@ public sealed class DataSubscriber : sttp.DataSubscriber
         // discarded.
         while (m_eventDetailsQueue.TryDequeue(out PendingEvent pendingEvent))
         {
-            (Guid signalID, byte[] payload) = pendingEvent;
+            (_, byte[] payload) = pendingEvent;
 
             if (payload is null || payload.Length <= 0)
                 continue;
