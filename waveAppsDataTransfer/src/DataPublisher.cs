@@ -75,7 +75,7 @@ public sealed class DataPublisher : sttp.DataPublisher
         // only ever get the filtered copy.
         set
         {
-            // Track original source - attempt to need to adjust this data set at run-time
+            // Track original source in case this data set needs to be adjusted at run-time
             m_hostDataSource = value;
 
             // Quickly exit trying to filter data source if value was not specified

@@ -93,7 +93,7 @@ public sealed class DataSubscriber : sttp.DataSubscriber
     /// <summary>
     /// Gets the signal types of the <see cref="DataSubscriber.OutputMeasurements"/> provided by <see cref="DataSubscriber"/>.
     /// </summary>
-    public SignalType[] OutputMeasurementTypes { get; private set; }
+    public SignalType[]? OutputMeasurementTypes { get; private set; }
 
     #region [ Methods ]
 
@@ -188,12 +188,12 @@ public sealed class DataSubscriber : sttp.DataSubscriber
         }
     }
 
-    private void DataSubscriber_ConnectionEstablished(object sender, EventArgs e)
+    private void DataSubscriber_ConnectionEstablished(object? sender, EventArgs e)
     {
         m_lastEventTimeSent = false;
     }
 
-    private void DataSubscriber_ReceivedServerResponse(object sender, EventArgs<ServerResponse, ServerCommand> e)
+    private void DataSubscriber_ReceivedServerResponse(object? sender, EventArgs<ServerResponse, ServerCommand> e)
     {
         if (e.Argument1 != ServerResponse.Succeeded || e.Argument2 != ServerCommand.Subscribe)
             return;
@@ -216,7 +216,7 @@ public sealed class DataSubscriber : sttp.DataSubscriber
             OnStatusMessage(MessageLevel.Error, $"Failed to send last archived event timestamp to waveApps substation publisher \"{SubstationID}\"");
     }
 
-    private void DataSubscriber_ReceivedUserCommandResponse(object sender, UserCommandArgs e)
+    private void DataSubscriber_ReceivedUserCommandResponse(object? sender, UserCommandArgs e)
     {
         ServerResponse response = e.Response;
         ServerCommand command = e.Command;
@@ -239,7 +239,7 @@ public sealed class DataSubscriber : sttp.DataSubscriber
     }
 
     /// <summary>
-    /// Publishes the specified <see paramref="measurements"/> to the concentrator.
+    /// Publishes the specified <paramref name="measurements"/> to the concentrator.
     /// </summary>
     /// <param name="measurements">Measurements to queue for publication.</param>
     protected override void OnNewMeasurements(ICollection<IMeasurement> measurements)
@@ -404,7 +404,7 @@ public sealed class DataSubscriber : sttp.DataSubscriber
             using AdoDataConnection database = new(Gemstone.Configuration.Settings.Instance);
             // Each event opens its own database connection.
             TableOperations<EventDetails> eventDetailsTable = new(database);
-            EventDetails eventDetailsRecord = eventDetailsTable.QueryRecordWhere("EventGuid = {0}", eventID);
+            EventDetails? eventDetailsRecord = eventDetailsTable.QueryRecordWhere("EventGuid = {0}", eventID);
 
             // An end-of-event payload cannot create a record. Without an existing record the event
             // is skipped entirely: nothing is published and the stored time does not move.
