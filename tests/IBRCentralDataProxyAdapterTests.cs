@@ -6,7 +6,8 @@ using IBRProxy = IBRCentralDataProxyAdapter.IBRCentralDataProxyAdapter;
 
 namespace Tests;
 
-// Jobs 9 and 10; the engine's input pipe is standard output, so these share one class and run one at a time.
+// The IBR proxy's Initialize and forwarding; the engine's input pipe is standard output, so these share one class
+// and run one at a time.
 public class IBRCentralDataProxyAdapterTests
 {
     private const string FieldEventType = "IBRNuisanceTripDetection";

@@ -2,7 +2,7 @@ using waveAppsDataTransfer;
 
 namespace Tests;
 
-// Jobs 1 and 8, through Initialize as a host drives it, with the connection-string rules it rests on.
+// Publisher and subscriber Initialize as a host drives it, with the connection-string rules it rests on.
 public class InitializeTests
 {
     [Fact]

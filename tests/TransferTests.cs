@@ -8,7 +8,7 @@ using waveAppsDataTransfer;
 
 namespace Tests;
 
-// Jobs 2 to 7: a publisher connected to a DataSubscriber on a free loopback port. Both sides share the test run's
+// A publisher connected to a DataSubscriber on a free loopback port. Both sides share the test run's
 // event database; where the subscriber is tested alone, the sending side is the stand-in's own publisher base.
 public class TransferTests
 {

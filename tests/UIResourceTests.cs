@@ -5,7 +5,7 @@ using waveAppsDataTransfer;
 
 namespace Tests;
 
-// Job 11: each UI resource that an attribute names is embedded, under that name, and not empty.
+// Each UI resource that an attribute names is embedded, under that name, and not empty.
 public class UIResourceTests
 {
     [Fact]
