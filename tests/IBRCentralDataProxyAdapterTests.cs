@@ -10,8 +10,6 @@ namespace Tests;
 // and run one at a time.
 public class IBRCentralDataProxyAdapterTests
 {
-    private const string FieldEventType = "IBRNuisanceTripDetection";
-
     private static IBRProxy InitializedProxy(string connectionString)
     {
         IBRProxy proxy = new() { Name = "IBR", ConnectionString = connectionString, DataSource = TestData.DataSource() };
@@ -37,8 +35,7 @@ public class IBRCentralDataProxyAdapterTests
         return engineInput.ToString();
     }
 
-    private static AlarmMeasurement FieldAlarm(Guid alarmID, double value = 1.0D) =>
-        new() { Metadata = MeasurementKey.LookUpBySignalID(TestData.SiteA).Metadata, Value = value, AlarmID = alarmID, Timestamp = DateTime.UtcNow };
+    private static AlarmMeasurement FieldAlarm(Guid alarmID, double value = 1.0D) => TestData.RaisedAlarm(TestData.SiteA, alarmID, value);
 
     [Fact]
     public void InitializeResolvesKeysAndHandsConfigurationToEngine()
@@ -65,7 +62,7 @@ public class IBRCentralDataProxyAdapterTests
         IBRProxy proxy = InitializedProxy("CentralEvent=CENTRAL:1; FieldEvents={EVENT:1; EVENT:2}");
         List<string> warnings = [];
         proxy.StatusMessage += (_, e) => { if (e.Argument1 == MessageLevel.Warning) warnings.Add(e.Argument2); };
-        EventDetails fieldEvent = TestData.StoreEvent(TestData.SiteA, FieldEventType, """{"IBRStatus":"Trip"}""", new DateTime(2000, 1, 1, 0, 0, 0, DateTimeKind.Utc));
+        EventDetails fieldEvent = TestData.StoreEvent(TestData.SiteA, TestData.FieldEventType, """{"IBRStatus":"Trip"}""", new DateTime(2000, 1, 1, 0, 0, 0, DateTimeKind.Utc));
 
         JsonNode line = JsonNode.Parse(EngineInput(() => proxy.QueueMeasurementsForProcessing([FieldAlarm(fieldEvent.EventGuid)])))!;
 
@@ -81,8 +78,8 @@ public class IBRCentralDataProxyAdapterTests
         Assert.Equal(946684802.5D, line["EndTime"]!.GetValue<double>());
 
         EventDetails otherType = TestData.StoreEvent(TestData.SiteA, "OtherEvent", "{}", DateTime.UtcNow);
-        EventDetails noDetails = TestData.StoreEvent(TestData.SiteA, FieldEventType, "", DateTime.UtcNow);
-        EventDetails notJson = TestData.StoreEvent(TestData.SiteA, FieldEventType, "tripped", DateTime.UtcNow);
+        EventDetails noDetails = TestData.StoreEvent(TestData.SiteA, TestData.FieldEventType, "", DateTime.UtcNow);
+        EventDetails notJson = TestData.StoreEvent(TestData.SiteA, TestData.FieldEventType, "tripped", DateTime.UtcNow);
         warnings.Clear();
 
         string skipped = EngineInput(() => proxy.QueueMeasurementsForProcessing(

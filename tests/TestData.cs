@@ -12,6 +12,8 @@ namespace Tests;
 // one event database for the test run, as a host has one Settings.Instance.
 internal static class TestData
 {
+    public const string FieldEventType = "IBRNuisanceTripDetection";
+
     public static readonly Guid SiteA = new("7a0d1a52-0c1f-4b57-9a8e-1d2c3b4a5e01");
     public static readonly Guid SiteB = new("7a0d1a52-0c1f-4b57-9a8e-1d2c3b4a5e02");
     public static readonly Guid Central = new("7a0d1a52-0c1f-4b57-9a8e-1d2c3b4a5e03");
@@ -36,6 +38,9 @@ internal static class TestData
     public static MeasurementKey Key(string token) => AdapterBase.ParseInputMeasurementKeys(DataSource(), false, token).Single();
 
     public static string[] SignalIDs(DataSet dataSource) => dataSource.Tables["ActiveMeasurements"]!.Rows.Cast<DataRow>().Select(row => row["SignalID"].ToString()!).ToArray();
+
+    public static AlarmMeasurement RaisedAlarm(Guid signalID, Guid eventID, double value) =>
+        new() { Metadata = MeasurementKey.LookUpBySignalID(signalID).Metadata, Value = value, AlarmID = eventID, Timestamp = DateTime.UtcNow };
 
     public static EventDetails StoreEvent(Guid signalID, string type, string details, DateTime startTime, DateTime? endTime = null)
     {

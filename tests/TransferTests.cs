@@ -12,8 +12,6 @@ namespace Tests;
 // event database; where the subscriber is tested alone, the sending side is the stand-in's own publisher base.
 public class TransferTests
 {
-    private const string FieldEventType = "IBRNuisanceTripDetection";
-
     private sealed class Link : IDisposable
     {
         public readonly DataSubscriber Subscriber;
@@ -72,18 +70,15 @@ public class TransferTests
 
     private static void WaitUntil(Func<bool> condition) => Assert.True(SpinWait.SpinUntil(condition, TimeSpan.FromSeconds(15)));
 
-    private static AlarmMeasurement RaisedAlarm(Guid signalID, Guid eventID, double value) =>
-        new() { Metadata = MeasurementKey.LookUpBySignalID(signalID).Metadata, Value = value, AlarmID = eventID, Timestamp = DateTime.UtcNow };
-
     [Fact]
     public void EventRaisedAndClearedAtPublisherIsStoredAndRepublished()
     {
         // Times far ahead, so that connecting replays no other test's event and the state file moves to this one's.
         DateTime archived = new(2500, 1, 1, 0, 0, 0, DateTimeKind.Utc);
         using Link link = new(new DataPublisher(), archived.Ticks);
-        EventDetails fieldEvent = TestData.StoreEvent(TestData.SiteA, FieldEventType, """{"IBRStatus":"Trip"}""", archived.AddHours(1));
+        EventDetails fieldEvent = TestData.StoreEvent(TestData.SiteA, TestData.FieldEventType, """{"IBRStatus":"Trip"}""", archived.AddHours(1));
 
-        link.Publisher.QueueMeasurementsForProcessing([RaisedAlarm(TestData.SiteA, fieldEvent.EventGuid, 1.0D)]);
+        link.Publisher.QueueMeasurementsForProcessing([TestData.RaisedAlarm(TestData.SiteA, fieldEvent.EventGuid, 1.0D)]);
         WaitUntil(() => link.Alarm(fieldEvent.EventGuid, 1.0D) is not null);
 
         Assert.Equal(fieldEvent.StartTime.Ticks, (long)link.Alarm(fieldEvent.EventGuid, 1.0D)!.AlarmTimestamp);
@@ -91,16 +86,16 @@ public class TransferTests
 
         TestData.EndEvent(fieldEvent, fieldEvent.StartTime.AddSeconds(1));
 
-        link.Publisher.QueueMeasurementsForProcessing([RaisedAlarm(TestData.SiteA, fieldEvent.EventGuid, 0.0D)]);
+        link.Publisher.QueueMeasurementsForProcessing([TestData.RaisedAlarm(TestData.SiteA, fieldEvent.EventGuid, 0.0D)]);
         WaitUntil(() => link.Alarm(fieldEvent.EventGuid, 0.0D) is not null);
 
         Assert.Equal(fieldEvent.EndTime.Value.Ticks, (long)link.Alarm(fieldEvent.EventGuid, 0.0D)!.AlarmTimestamp);
         Assert.Equal(fieldEvent.EndTime, TestData.FindEvent(fieldEvent.EventGuid)!.EndTime);
 
-        EventDetails unmapped = TestData.StoreEvent(Guid.NewGuid(), FieldEventType, "{}", DateTime.UtcNow);
-        link.Publisher.QueueMeasurementsForProcessing([RaisedAlarm(TestData.SiteA, Guid.NewGuid(), 1.0D), RaisedAlarm(TestData.SiteA, unmapped.EventGuid, 1.0D)]);
+        EventDetails unmapped = TestData.StoreEvent(Guid.NewGuid(), TestData.FieldEventType, "{}", DateTime.UtcNow);
+        link.Publisher.QueueMeasurementsForProcessing([TestData.RaisedAlarm(TestData.SiteA, Guid.NewGuid(), 1.0D), TestData.RaisedAlarm(TestData.SiteA, unmapped.EventGuid, 1.0D)]);
 
-        WaitUntil(() => link.Logged("Warning: Measurement with SignalID") && link.Logged($"Error: Cannot publish \"{FieldEventType}\" event for unmapped signal"));
+        WaitUntil(() => link.Logged("Warning: Measurement with SignalID") && link.Logged($"Error: Cannot publish \"{TestData.FieldEventType}\" event for unmapped signal"));
     }
 
     [Fact]
@@ -108,8 +103,8 @@ public class TransferTests
     {
         // Events in the future, so that no other test's event is later than the archived time.
         DateTime archived = DateTime.UtcNow.AddDays(1);
-        EventDetails earlier = TestData.StoreEvent(TestData.SiteA, FieldEventType, "{}", archived.AddHours(-1), archived.AddHours(-1).AddSeconds(1));
-        EventDetails later = TestData.StoreEvent(TestData.SiteB, FieldEventType, "{}", archived.AddHours(1), archived.AddHours(1).AddSeconds(1));
+        EventDetails earlier = TestData.StoreEvent(TestData.SiteA, TestData.FieldEventType, "{}", archived.AddHours(-1), archived.AddHours(-1).AddSeconds(1));
+        EventDetails later = TestData.StoreEvent(TestData.SiteB, TestData.FieldEventType, "{}", archived.AddHours(1), archived.AddHours(1).AddSeconds(1));
 
         using Link link = new(new DataPublisher(), archived.Ticks);
 
@@ -142,13 +137,13 @@ public class TransferTests
         Guid eventID = Guid.NewGuid();
         long start = DateTime.UtcNow.AddMinutes(-1).Ticks, end = DateTime.UtcNow.Ticks;
 
-        link.Send(siteA, new { EventID = eventID, Type = FieldEventType, StartTime = start, EndTime = 0L, Value = 1.0D, EventDetails = "{}" });
+        link.Send(siteA, new { EventID = eventID, Type = TestData.FieldEventType, StartTime = start, EndTime = 0L, Value = 1.0D, EventDetails = "{}" });
         WaitUntil(() => link.Alarm(eventID, 1.0D) is not null);
 
         EventDetails stored = TestData.FindEvent(eventID)!;
-        Assert.Equal((FieldEventType, "{}", start, null, TestData.SiteA), (stored.Type, stored.Details, stored.StartTime.Ticks, stored.EndTime, stored.MeasurementID));
+        Assert.Equal((TestData.FieldEventType, "{}", start, null, TestData.SiteA), (stored.Type, stored.Details, stored.StartTime.Ticks, stored.EndTime, stored.MeasurementID));
 
-        link.Send(siteA, new { EventID = eventID, Type = FieldEventType, StartTime = start, EndTime = end, Value = 0.0D });
+        link.Send(siteA, new { EventID = eventID, Type = TestData.FieldEventType, StartTime = start, EndTime = end, Value = 0.0D });
         WaitUntil(() => link.Alarm(eventID, 0.0D) is not null);
         Assert.Equal(end, TestData.FindEvent(eventID)!.EndTime!.Value.Ticks);
 
@@ -156,9 +151,9 @@ public class TransferTests
         byte[] notJson = "{ EventID"u8.ToArray();
         link.Publisher.QueueMeasurementsForProcessing([new BufferBlockMeasurement(notJson, 0, notJson.Length) { Metadata = siteA.Metadata }]);
         link.Send(siteA, new { EventID = badEventID, StartTime = start, EndTime = 0L, Value = 1.0D });
-        link.Send(siteA, new { EventID = 7, Type = FieldEventType, StartTime = start, EndTime = 0L, Value = 1.0D });
-        link.Send(MeasurementKey.Undefined, new { EventID = badEventID, Type = FieldEventType, StartTime = start, EndTime = 0L, Value = 1.0D });
-        link.Send(siteA, new { EventID = unknownEventID, Type = FieldEventType, StartTime = DateTime.UtcNow.Ticks, EndTime = end, Value = 0.0D });
+        link.Send(siteA, new { EventID = 7, Type = TestData.FieldEventType, StartTime = start, EndTime = 0L, Value = 1.0D });
+        link.Send(MeasurementKey.Undefined, new { EventID = badEventID, Type = TestData.FieldEventType, StartTime = start, EndTime = 0L, Value = 1.0D });
+        link.Send(siteA, new { EventID = unknownEventID, Type = TestData.FieldEventType, StartTime = DateTime.UtcNow.Ticks, EndTime = end, Value = 0.0D });
 
         WaitUntil(() => link.Log.Count(message => message.StartsWith("Warning:")) == 5);
         Assert.True(link.Logged("Failed to parse event buffer-block JSON payload") && link.Logged("failed to parse 'EventID' field") && link.Logged("failed to parse 'Type' field") && link.Logged("cannot find measurement key") && link.Logged($"Failed to find existing event record \"{unknownEventID}\""));
